@@ -417,7 +417,7 @@ namespace evvaTix
             
             html = html.Substring(html.IndexOf("<html"));
             
-            string tofile = cachepath + @"\" + filename.Substring(filename.LastIndexOf(@"\")+1);
+            string tofile = cachepath + @"\" + Path.GetFileName(filename);
             FileStream myFileStreamForCreate;
             myFileStreamForCreate = File.Open(tofile, FileMode.OpenOrCreate, FileAccess.Write);
             StreamWriter strwirter = new StreamWriter(myFileStreamForCreate, Encoding.UTF8);
@@ -425,7 +425,7 @@ namespace evvaTix
             strwirter.Close();
             strwirter.Dispose();
             //insert file
-            string id = filename.Substring( filename.LastIndexOf(@"\")+1); 
+            string id = Path.GetFileName(filename);
 
             try
             {
@@ -984,7 +984,7 @@ namespace evvaTix
             s.Dispose();
 
             byte[] bt = Encoding.UTF8.GetBytes(strtxt);
-            string tofile = cachepath + @"\IMPORT\" + filename.Substring(filename.LastIndexOf(@"\")+1);
+            string tofile = cachepath + @"\IMPORT\" + Path.GetFileName(filename);
             FileStream myFileStreamForCreate;
             myFileStreamForCreate = File.Open(tofile, FileMode.OpenOrCreate, FileAccess.Write);
             StreamWriter strwirter = new StreamWriter(myFileStreamForCreate, Encoding.UTF8);
