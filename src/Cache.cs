@@ -46,6 +46,7 @@ namespace evvaTix
             }
         }
         public progress prog;
+        private AutoResetEvent progshown = new AutoResetEvent(false);
 
         public EPUB curr_EPUB
         {
@@ -611,7 +612,7 @@ namespace evvaTix
                             opfpath = s;
                     }
                 }
-                opfpath = opfpath.Replace("/", @"\");
+                opfpath = opfpath == string.Empty ? opfpath : Path.GetFullPath(opfpath);
 
                 if (opfpath == string.Empty || !File.Exists(opfpath))
                 {
@@ -784,8 +785,8 @@ namespace evvaTix
                         absPath = functions.AnchorToHtag(absPath, objTmp.idStr, objTmp.outLive);//add h to body
                     }
                 }
-                // If last Item save HTML data
-                if (i == lstNavList.Count - 1 && objTmp.sameFieAsBeforeItem && File.Exists(strCurrHtmlFile))
+                // Save the HTML data that the item changed
+                if (objTmp.sameFieAsBeforeItem && File.Exists(strCurrHtmlFile))
                 {
                     File.WriteAllText(strCurrHtmlFile, absPath, Encoding.UTF8);
                 }
@@ -1008,6 +1009,7 @@ namespace evvaTix
         public void showprog()
         {
             prog = new progress();
+            prog.Shown += delegate { progshown.Set(); };
             prog.ShowDialog();
         }
 
@@ -1060,6 +1062,7 @@ namespace evvaTix
                 Thread thdshow = new Thread(new ThreadStart(showprog));
                 thdshow.IsBackground = true;
                 thdshow.Start();
+                progshown.WaitOne();
 
                 if (importepub(filename))
                     laststat = true;
@@ -1069,6 +1072,7 @@ namespace evvaTix
                 Thread thdshow = new Thread(new ThreadStart(showprog));
                 thdshow.IsBackground = true;
                 thdshow.Start();
+                progshown.WaitOne();
 
                 if (importkindle(filename))
                     laststat = true;
@@ -1079,6 +1083,11 @@ namespace evvaTix
             }
             else if(extname == ".doc" || extname == ".docx")
             {
+                Thread thdshow = new Thread(new ThreadStart(showprog));
+                thdshow.IsBackground = true;
+                thdshow.Start();
+                progshown.WaitOne();
+
                 if (importword(filename))
                     laststat = true;
             }
