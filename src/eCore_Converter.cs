@@ -43,7 +43,7 @@ namespace evvaTix
                    converterParameter += "\"\"";  // 빈 인코딩 파라미터 추가.
 
             processInfo.Arguments = converterParameter;
-            processInfo.WorkingDirectory = dll_addr + @"\";
+            processInfo.WorkingDirectory = Path.GetFullPath(dll_addr + @"\");
 
             Globals.ThisAddIn.WriteLog("eCoreCmd.exe" + converterParameter);
             

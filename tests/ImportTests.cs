@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -136,6 +137,37 @@ namespace evvaTix.Tests
             Assert.True(addin.cache.impotrfile(letter));
 
             Assert.Equal(new[] { "1 letter.docx", "10 Dear friend,", "10 See you.", "10 " }, Paragraphs());
+        }
+    
+        [Fact]
+        public void KindleBookComesInThroughTheConverter()
+        {
+            string html = Path.Combine(folder, "tale.html");
+            File.WriteAllText(html, "<html><body><h1>Chapter One</h1><p>The fox ran.</p><h1>Chapter Two</h1><p>The hen slept.</p></body></html>");
+            string book = Path.Combine(folder, "tale.mobi");
+            Process calibre = Process.Start(new ProcessStartInfo("ebook-convert", "\"" + html + "\" \"" + book + "\" --title \"A Tale\" --authors \"Bo Teller\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            calibre.StandardOutput.ReadToEnd();
+            calibre.WaitForExit();
+
+            Assert.True(addin.cache.impotrfile(book));
+
+            XmlDocument opf = new XmlDocument();
+            opf.Load(addin.cache.OpfFile);
+            Assert.Equal("A Tale", opf.GetElementsByTagName("dc:title")[0].InnerText);
+            Assert.Equal("Bo Teller", opf.GetElementsByTagName("dc:creator")[0].InnerText);
+            Assert.Contains("10 The fox ran.", Paragraphs());
+            Assert.Contains("10 The hen slept.", Paragraphs());
+        }
+
+        [Fact]
+        public void ConverterFailsOnABookThatCannotBeConverted()
+        {
+            string book = Path.Combine(folder, "broken.mobi");
+            File.WriteAllText(book, "not a book");
+            string opf = Path.Combine(folder, "out", "content.opf");
+
+            Assert.NotEqual(0, eCore_Converter.Converter(book, opf));
+            Assert.False(File.Exists(opf));
         }
     }
 }
