@@ -927,7 +927,7 @@ namespace evvaTix
                 {
                     foreach (Word.Paragraph h in currDoc.Paragraphs)
                     {
-                        if (_value.InnerText.IndexOf(ReplaceLowOrderASCIICharacters(h.Range.Text.Trim())) > 0)
+                        if (h.Range.Text.Trim().Length > 0 && _value.InnerText.IndexOf(ReplaceLowOrderASCIICharacters(h.Range.Text.Trim())) >= 0)
                         {
                             if (d == 1)
                                 h.OutlineLevel = WdOutlineLevel.wdOutlineLevel1;
@@ -950,9 +950,9 @@ namespace evvaTix
                             break;
                         }
                     }
-                    if (_value.ChildNodes.Count > 1)
+                    foreach (XmlNode navPoint in headNode.SelectNodes("ns:navPoint", nsmgr))
                     {
-                        foreachncx(_value, d++, ncxdoc);
+                        foreachncx(navPoint, d + 1, ncxdoc);
                     }
                 }
             }

@@ -169,5 +169,21 @@ namespace evvaTix.Tests
             Assert.NotEqual(0, eCore_Converter.Converter(book, opf));
             Assert.False(File.Exists(opf));
         }
+    
+        [Fact]
+        public void NcxLevelsGoToTheHeadingsThatHoldTheirLabels()
+        {
+            string lines = Path.Combine(folder, "lines.txt");
+            File.WriteAllText(lines, "\nChapter One\nPart A\n");
+            addin.Application.ActiveDocument.Paragraphs.Last.Range.InsertFile(lines);
+            XmlDocument ncx = new XmlDocument();
+            ncx.LoadXml(@"<ncx xmlns=""http://www.daisy.org/z3986/2005/ncx/""><navMap>
+<navPoint><navLabel><text>Chapter One</text></navLabel><content src=""a.html""/>
+<navPoint><navLabel><text>Part A</text></navLabel><content src=""a.html#a""/></navPoint></navPoint></navMap></ncx>");
+
+            addin.cache.foreachncx(ncx.DocumentElement.FirstChild.FirstChild, 1, ncx);
+
+            Assert.Equal(new[] { "10 ", "1 Chapter One", "2 Part A", "10 " }, Paragraphs());
+        }
     }
 }
