@@ -24,6 +24,7 @@ namespace evvaTix
         public void ThisAddIn_Startup(object sender, EventArgs e)
         {
             Globals.ThisAddIn = this;
+            functions.CreateDirectory(Path.GetDirectoryName(LogFile));
             cache = new Cache();
             cache.ActiveDocument = Application.ActiveDocument;
             cache.curr_EPUB = new EPUB(cache.OpfFile);
@@ -34,7 +35,6 @@ namespace evvaTix
         {
             lock (logLock)
             {
-                functions.CreateDirectory(Path.GetDirectoryName(LogFile));
                 File.AppendAllText(LogFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff ") + message + Environment.NewLine);
             }
         }
