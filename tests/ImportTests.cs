@@ -59,7 +59,7 @@ namespace evvaTix.Tests
             Assert.Equal(new[] { "1 notes.txt", "10 First line", "10 Second line", "10 " }, Paragraphs());
             Assert.Equal(new[] { file }, Imported());
         }
-    
+
         [Fact]
         public void HtmlPageComesInWithItsImageAndLinksAsText()
         {
@@ -138,7 +138,7 @@ namespace evvaTix.Tests
 
             Assert.Equal(new[] { "1 letter.docx", "10 Dear friend,", "10 See you.", "10 " }, Paragraphs());
         }
-    
+
         [Fact]
         public void KindleBookComesInThroughTheConverter()
         {
@@ -169,7 +169,7 @@ namespace evvaTix.Tests
             Assert.NotEqual(0, eCore_Converter.Converter(book, opf));
             Assert.False(File.Exists(opf));
         }
-    
+
         [Fact]
         public void NcxLevelsGoToTheHeadingsThatHoldTheirLabels()
         {
