@@ -167,7 +167,7 @@ namespace evvaTix
                             {
                                 using (FileStream streamWriter = File.Create(targetPath))
                                 {
-                                    int size = Convert.ToInt32(s.Length); 
+                                    int size = 2048;
                                     byte[] data = new byte[size];
                                     while (true)
                                     {
@@ -320,6 +320,7 @@ namespace evvaTix
         private List<navItem> getNavListFromNcxfile(string ncxfile)
         {
             var list = new List<navItem>();
+            currFile = "";
             Globals.ThisAddIn.WriteLog("getNavListFromNcxfile() " + ncxfile);
             try
             {
@@ -403,7 +404,7 @@ namespace evvaTix
             }
 
             string strlog;
-            if (fileContent.IndexOf("<html") < 0)
+            if (fileContent.IndexOf("<html", StringComparison.OrdinalIgnoreCase) < 0)
             {
                 strlog = string.Format("cls:cache; fun:importhtml(); mes:{0} ; file:{1}", "file encrypted", filename);
                 Globals.ThisAddIn.WriteLog(strlog);
@@ -416,11 +417,11 @@ namespace evvaTix
             
             html = sethtml(html, filename);
             
-            html = html.Substring(html.IndexOf("<html"));
+            html = html.Substring(html.IndexOf("<html", StringComparison.OrdinalIgnoreCase));
             
             string tofile = cachepath + @"\" + Path.GetFileName(filename);
             FileStream myFileStreamForCreate;
-            myFileStreamForCreate = File.Open(tofile, FileMode.OpenOrCreate, FileAccess.Write);
+            myFileStreamForCreate = File.Open(tofile, FileMode.Create, FileAccess.Write);
             StreamWriter strwirter = new StreamWriter(myFileStreamForCreate, Encoding.UTF8);
             strwirter.Write(html);
             strwirter.Close();
@@ -475,7 +476,7 @@ namespace evvaTix
                             {
                                 continue;
                             }
-                            if (nd.Attributes["name"] != ndCurr.Attributes["name"])
+                            if (nd.Attributes["name"].Value != ndCurr.Attributes["name"].Value)
                             {
                                 continue;
                             }
@@ -531,7 +532,7 @@ namespace evvaTix
                     }
                     else if (nName.ToLower() == "meta")
                     {
-                        string nameStr = nd.Attributes["name"].Value;
+                        string nameStr = nd.Attributes["name"] == null ? "" : nd.Attributes["name"].Value;
                         if(nameStr == "cover" && nd.Attributes["content"] != null)
                         {
                             string sonID = nd.Attributes["content"].Value;
@@ -616,8 +617,11 @@ namespace evvaTix
 
                 if (opfpath == string.Empty || !File.Exists(opfpath))
                 {
-                    prog.progressBar1.Value = 100;
-                    prog.Close();
+                    prog.Invoke((MethodInvoker)delegate
+                    {
+                        prog.progressBar1.Value = 100;
+                        prog.Close();
+                    });
                     return false;
                 }
                 importByOpf(opfpath);
@@ -635,15 +639,21 @@ namespace evvaTix
             }
             else
             {
-                prog.progressBar1.Value = 100;
-                prog.Close();
+                prog.Invoke((MethodInvoker)delegate
+                {
+                    prog.progressBar1.Value = 100;
+                    prog.Close();
+                });
                 Globals.ThisAddIn.WriteLog("Unzip failed:" + filename);
                 MessageBox.Show("Unzip failed!");
                 return false;
             }
 
-            prog.progressBar1.Value = 100;
-            prog.Close();
+            prog.Invoke((MethodInvoker)delegate
+            {
+                prog.progressBar1.Value = 100;
+                prog.Close();
+            });
             Globals.ThisAddIn.WriteLog("importepub finished:" + filename);
             return true;
         }
@@ -812,7 +822,15 @@ namespace evvaTix
             string dirpath = importpath + @"\c_" + functions.md5(currfile);
             string opfpath = dirpath + @"\content.opf";
             
-            eCore_Converter.Converter(currfile, opfpath);//convert
+            if (eCore_Converter.Converter(currfile, opfpath) != 0)//convert
+            {
+                prog.Invoke((MethodInvoker)delegate
+                {
+                    prog.progressBar1.Value = 100;
+                    prog.Close();
+                });
+                return false;
+            }
             importByOpf(opfpath);
 
             
@@ -827,8 +845,11 @@ namespace evvaTix
             xmlcfg.SelectSingleNode("Cfg/import").AppendChild(xmle);
             xmlcfg.Save(CfgFile);
 
-            prog.progressBar1.Value = 100;
-            prog.Close();
+            prog.Invoke((MethodInvoker)delegate
+            {
+                prog.progressBar1.Value = 100;
+                prog.Close();
+            });
             return true;
         }
         public bool importEpubOrKindle(string filename)
@@ -843,7 +864,15 @@ namespace evvaTix
             string dirpath = importpath + @"\c_" + functions.md5(currfile);
             string opfpath = dirpath + @"\content.opf";
             
-            eCore_Converter.Converter(currfile, opfpath);//convert
+            if (eCore_Converter.Converter(currfile, opfpath) != 0)//convert
+            {
+                prog.Invoke((MethodInvoker)delegate
+                {
+                    prog.progressBar1.Value = 100;
+                    prog.Close();
+                });
+                return false;
+            }
             importByOpf(opfpath);
 
             
@@ -858,8 +887,11 @@ namespace evvaTix
             xmlcfg.SelectSingleNode("Cfg/import").AppendChild(xmle);
             xmlcfg.Save(CfgFile);
 
-            prog.progressBar1.Value = 100;
-            prog.Close();
+            prog.Invoke((MethodInvoker)delegate
+            {
+                prog.progressBar1.Value = 100;
+                prog.Close();
+            });
             return true;
         }
 
@@ -882,7 +914,7 @@ namespace evvaTix
 
             string tofile = cachepath + @"\" + functions.md5(Path.GetDirectoryName(inBookPath)) + "_" + Path.GetFileNameWithoutExtension(inBookPath) + ".html";
             FileStream myFileStreamForCreate;
-            myFileStreamForCreate = File.Open(tofile, FileMode.OpenOrCreate, FileAccess.Write);
+            myFileStreamForCreate = File.Open(tofile, FileMode.Create, FileAccess.Write);
             StreamWriter strwirter = new StreamWriter(myFileStreamForCreate, Encoding.UTF8);
             strwirter.Write(sbHtmlContent.ToString());
             strwirter.Close();
@@ -968,8 +1000,11 @@ namespace evvaTix
             Word.Range rng = _ActiveDocument.Paragraphs.Last.Range;
             rng.InsertFile(filename);
             rng.Select();
-            prog.progressBar1.Value = 100;
-            prog.Close();
+            prog.Invoke((MethodInvoker)delegate
+            {
+                prog.progressBar1.Value = 100;
+                prog.Close();
+            });
             return true;
         }
 
@@ -987,7 +1022,7 @@ namespace evvaTix
             byte[] bt = Encoding.UTF8.GetBytes(strtxt);
             string tofile = cachepath + @"\IMPORT\" + Path.GetFileName(filename);
             FileStream myFileStreamForCreate;
-            myFileStreamForCreate = File.Open(tofile, FileMode.OpenOrCreate, FileAccess.Write);
+            myFileStreamForCreate = File.Open(tofile, FileMode.Create, FileAccess.Write);
             StreamWriter strwirter = new StreamWriter(myFileStreamForCreate, Encoding.UTF8);
             strwirter.Write(Encoding.UTF8.GetString(bt));
             strwirter.Close();
@@ -1022,7 +1057,7 @@ namespace evvaTix
             string extname = Path.GetExtension(filename).ToLower();
             if (!File.Exists(CfgFile))
             {
-                init();
+                buildall(_ActiveDocument);
             }
 
             functions.CreateDirectory(cachepath + @"\EPUB\OEBPS\Text\Images\");
@@ -1067,7 +1102,7 @@ namespace evvaTix
                 if (importepub(filename))
                     laststat = true;
             }
-            else if (".mobi, .azw, .azw3, .prc".IndexOf(extname) >= 0)
+            else if (new[] { ".mobi", ".azw", ".azw3", ".prc" }.Contains(extname))
             {
                 Thread thdshow = new Thread(new ThreadStart(showprog));
                 thdshow.IsBackground = true;
@@ -1096,6 +1131,7 @@ namespace evvaTix
         }
         public bool impotrfile(string filename)
         {
+            laststat = false;
             Thread thd = new Thread(new ParameterizedThreadStart(import));
             thd.SetApartmentState(ApartmentState.STA);
             thd.Start(filename);

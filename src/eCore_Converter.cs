@@ -51,6 +51,7 @@ namespace evvaTix
                     // This blocks the calling thread until the converter exits, with no timeout.
                     converterProcess.WaitForExit();
             int exitCode = converterProcess.ExitCode;
+            converterProcess.Dispose();
 
             // Temp 파일 지우는 함수.
             Thread.Sleep(200);

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Xml;
 using evvaTix;
 using Microsoft.Office.Interop.Word;
@@ -20,6 +21,8 @@ namespace evvaTix.Tests
         public ImportTests()
         {
             Directory.CreateDirectory(folder);
+            // As under a debugger: WinForms refuses a control's use from a thread other than its own.
+            System.Windows.Forms.Control.CheckForIllegalCrossThreadCalls = true;
             Application word = new Application { ActiveDocument = new Document(Path.Combine(folder, "book.docx")) };
             addin = new ThisAddIn(word);
             addin.ThisAddIn_Startup(word, EventArgs.Empty);
@@ -38,9 +41,10 @@ namespace evvaTix.Tests
             return cfg.SelectNodes("Cfg/import/item").Cast<XmlNode>().Select(n => n.InnerText).ToArray();
         }
 
+        // Written as a stream that cannot seek, so that each entry's sizes follow its data, as streaming zip writers do.
         private static void Zip(string path, params string[] namesAndContents)
         {
-            using (ZipArchive zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create))
+            using (ZipArchive zip = new ZipArchive(new CryptoStream(File.Create(path), MD5.Create(), CryptoStreamMode.Write), ZipArchiveMode.Create))
             {
                 for (int i = 0; i < namesAndContents.Length; i += 2)
                     using (StreamWriter writer = new StreamWriter(zip.CreateEntry(namesAndContents[i]).Open()))
@@ -58,6 +62,11 @@ namespace evvaTix.Tests
 
             Assert.Equal(new[] { "1 notes.txt", "10 First line", "10 Second line", "10 " }, Paragraphs());
             Assert.Equal(new[] { file }, Imported());
+
+            string shorter = Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "b")).FullName, "notes.txt");
+            File.WriteAllText(shorter, "Third\n");
+            Assert.True(addin.cache.impotrfile(shorter));
+            Assert.Equal("Third\n", File.ReadAllText(Path.Combine(addin.cache.importpath, "notes.txt")));
         }
 
         [Fact]
@@ -77,6 +86,11 @@ namespace evvaTix.Tests
             Assert.Contains("We went to the sea.", copy);
             Assert.Equal(new[] { "1 page.html", "2 Trip", "10 We went to the sea.", "10 " }, Paragraphs());
             Assert.Equal(new[] { page }, Imported());
+
+            string upper = Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "b")).FullName, "page.html");
+            File.WriteAllText(upper, "<HTML><BODY><P>Sea.</P></BODY></HTML>");
+            Assert.True(addin.cache.impotrfile(upper));
+            Assert.Equal("<HTML><BODY><P>Sea.</P></BODY></HTML>", File.ReadAllText(Path.Combine(addin.cache.cachepath, "page.html")));
         }
 
         [Fact]
@@ -86,6 +100,10 @@ namespace evvaTix.Tests
             File.WriteAllText(page, "<p>no page</p>");
 
             Assert.False(addin.cache.importhtml(page));
+            string notes = Path.Combine(folder, "notes.txt");
+            File.WriteAllText(notes, "Note");
+            Assert.True(addin.cache.impotrfile(notes));
+            Assert.False(addin.cache.impotrfile(page));
         }
 
         [Fact]
@@ -97,7 +115,7 @@ namespace evvaTix.Tests
 <rootfile full-path=""OEBPS/content.opf"" media-type=""application/oebps-package+xml""/></rootfiles></container>",
                 "OEBPS/content.opf", @"<package xmlns=""http://www.idpf.org/2007/opf"" version=""2.0"">
 <metadata xmlns:dc=""http://purl.org/dc/elements/1.1/""><dc:title>The Sea Story</dc:title><dc:creator>Ann Writer</dc:creator>
-<dc:publisher>Harbour Press</dc:publisher><meta name=""cover"" content=""cover""/></metadata>
+<dc:publisher>Harbour Press</dc:publisher><meta property=""dcterms:modified"">2020-01-01T00:00:00Z</meta><meta name=""cover"" content=""cover""/></metadata>
 <manifest><item id=""ncx"" href=""toc.ncx"" media-type=""application/x-dtbncx+xml""/><item id=""cover"" href=""Images/cover.png"" media-type=""image/png""/>
 <item id=""c2"" href=""Text/ch2.xhtml"" media-type=""application/xhtml+xml""/><item id=""c1"" href=""Text/ch1.xhtml"" media-type=""application/xhtml+xml""/></manifest>
 <spine toc=""ncx""><itemref idref=""c1""/><itemref idref=""c2""/></spine></package>",
@@ -109,6 +127,7 @@ namespace evvaTix.Tests
                 "OEBPS/Text/ch1.xhtml", @"<html xmlns=""http://www.w3.org/1999/xhtml""><body><p>We left.</p><p id=""dock"">At the dock</p><p>Boat.</p></body></html>",
                 "OEBPS/Text/ch2.xhtml", @"<html xmlns=""http://www.w3.org/1999/xhtml""><body><p>We arrived.</p></body></html>");
 
+            Assert.True(addin.cache.UnZip(book, Path.Combine(folder, "unzipped")));
             Assert.True(addin.cache.impotrfile(book));
 
             Assert.Equal(new[] { "1 story.epub", "1 Leaving", "10 We left.", "2 At the dock", "10 Boat.", "1 Arriving", "10 We arrived.", "10 " },
@@ -168,6 +187,8 @@ namespace evvaTix.Tests
 
             Assert.NotEqual(0, eCore_Converter.Converter(book, opf));
             Assert.False(File.Exists(opf));
+            Assert.False(addin.cache.impotrfile(book));
+            Assert.Empty(Imported());
         }
 
         [Fact]
