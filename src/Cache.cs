@@ -247,13 +247,13 @@ namespace evvaTix
                 if(mc.Length>=1)
                 {
                     var uri = new Uri(new Uri(filename), mc);
-                    var lacal = uri.LocalPath;
+                    var localPath = uri.LocalPath;
 
                     if (File.Exists(uri.LocalPath))
                     {
-                        string strfilename = Path.GetFileName(lacal);
-                        File.Copy(lacal, string.Format(@"{0}\{1}", imagepath, strfilename), true);
-                        File.Copy(lacal, string.Format(@"{0}\EPUB\OEBPS\Text\Images\{1}", cachepath, strfilename), true);
+                        string strfilename = Path.GetFileName(localPath);
+                        File.Copy(localPath, string.Format(@"{0}\{1}", imagepath, strfilename), true);
+                        File.Copy(localPath, string.Format(@"{0}\EPUB\OEBPS\Text\Images\{1}", cachepath, strfilename), true);
                         Globals.ThisAddIn.WriteLog("sethtml: " + mc + " to " + string.Format(@"Images/{0}", strfilename)); 
                         htmlstr = htmlstr.Replace(mc, string.Format(@"Images/{0}", strfilename));
                     }
@@ -276,12 +276,12 @@ namespace evvaTix
                 if (mc.Length >= 1)
                 {
                     var uri = new Uri(new Uri(filename), mc);
-                    var lacal = uri.LocalPath;
+                    var localPath = uri.LocalPath;
 
                     if (File.Exists(uri.LocalPath))
                     {
-                        File.Copy(uri.LocalPath, string.Format(@"{0}\Images\{1}", cachepath, Path.GetFileName(lacal)), true);
-                        htmlstr = htmlstr.Replace(mc, string.Format(@"Images/{0}", Path.GetFileName(lacal)));
+                        File.Copy(uri.LocalPath, string.Format(@"{0}\Images\{1}", cachepath, Path.GetFileName(localPath)), true);
+                        htmlstr = htmlstr.Replace(mc, string.Format(@"Images/{0}", Path.GetFileName(localPath)));
                     }
                     else
                     {
@@ -362,7 +362,7 @@ namespace evvaTix
                         itemTmp.strFile_href = source;
                         itemTmp.strTitle = titleNd.InnerText;
                         itemTmp.outLive = outLive;
-                        itemTmp.sameFieAsBeforeItem = true;
+                        itemTmp.sameFileAsBeforeItem = true;
 
                         String filePath = source;
                         if (filePath.IndexOf("#") > 0)
@@ -375,10 +375,10 @@ namespace evvaTix
                         {
                             Globals.ThisAddIn.WriteLog("false, currFile:" + currFile + ", strfile:" + filePath);
                             currFile = filePath;
-                            itemTmp.sameFieAsBeforeItem = false;
+                            itemTmp.sameFileAsBeforeItem = false;
                         }
                         list.Add(itemTmp);
-                        Globals.ThisAddIn.WriteLog("subNode() list.item(" + (list.Count - 1).ToString() + ") strTitle:" + itemTmp.strTitle + ", strFile_href:" + itemTmp.strFile_href + ", outLive:" + itemTmp.outLive.ToString() + ", idStr:" + itemTmp.idStr + ", sameFieAsBeforeItem:" + itemTmp.sameFieAsBeforeItem);
+                        Globals.ThisAddIn.WriteLog("subNode() list.item(" + (list.Count - 1).ToString() + ") strTitle:" + itemTmp.strTitle + ", strFile_href:" + itemTmp.strFile_href + ", outLive:" + itemTmp.outLive.ToString() + ", idStr:" + itemTmp.idStr + ", sameFileAsBeforeItem:" + itemTmp.sameFileAsBeforeItem);
                     }
 
                     if (id.ChildNodes.Count > 0)
@@ -689,12 +689,12 @@ namespace evvaTix
                 string strhref = idnode.Attributes["href"].Value;//Images/979-8-885-67278-8.jpg
 
                 var opffileUri = new Uri(new Uri(opfFilepath), strhref);
-                string lacal = opffileUri.LocalPath; 
+                string localPath = opffileUri.LocalPath; 
 
-                if (File.Exists(lacal) && strmedia == "application/x-dtbncx+xml")
+                if (File.Exists(localPath) && strmedia == "application/x-dtbncx+xml")
                 {
-                    strncxfile = lacal;
-                    Globals.ThisAddIn.WriteLog("ncx checked, ncxfile:" + lacal);
+                    strncxfile = localPath;
+                    Globals.ThisAddIn.WriteLog("ncx checked, ncxfile:" + localPath);
 
                     break;
                 }
@@ -711,16 +711,16 @@ namespace evvaTix
                 string strhref = idnode.Attributes["href"].Value;//Images/979-8-885-67278-8.jpg
 
                 var opffileUri = new Uri(new Uri(opfFilepath), strhref);
-                string lacal = opffileUri.LocalPath; 
+                string localPath = opffileUri.LocalPath; 
                 
-                if (File.Exists(lacal) && strmedia.IndexOf("html") <= 0 && strmedia.IndexOf("xml") <= 0)
+                if (File.Exists(localPath) && strmedia.IndexOf("html") <= 0 && strmedia.IndexOf("xml") <= 0)
                 {
-                    string strfilename = Path.GetFileName(lacal);
+                    string strfilename = Path.GetFileName(localPath);
                     string imgCurrFile = imagepath + @"\" + strfilename;
 
-                    File.Copy(lacal, imgCurrFile, true);
-                    File.Copy(lacal, cachepath + @"\EPUB\OEBPS\Text\Images\" + strfilename, true);
-                    Globals.ThisAddIn.WriteLog("importepub() copy file" + lacal + ",to " + cachepath + @"\EPUB\OEBPS\Text\Images\" + strfilename);
+                    File.Copy(localPath, imgCurrFile, true);
+                    File.Copy(localPath, cachepath + @"\EPUB\OEBPS\Text\Images\" + strfilename, true);
+                    Globals.ThisAddIn.WriteLog("importepub() copy file" + localPath + ",to " + cachepath + @"\EPUB\OEBPS\Text\Images\" + strfilename);
                 }
 
             }
@@ -738,13 +738,13 @@ namespace evvaTix
                     if (strid == mansubnode.Attributes["id"].Value)
                     {
                         var opffileUri = new Uri(new Uri(opfFilepath), strhref);
-                        string lacal = opffileUri.LocalPath;
+                        string localPath = opffileUri.LocalPath;
 
-                        if (File.Exists(lacal))
+                        if (File.Exists(localPath))
                         {
-                            if (!lstHtmlFile.Contains(lacal))
+                            if (!lstHtmlFile.Contains(localPath))
                             {
-                                lstHtmlFile.Add(lacal);
+                                lstHtmlFile.Add(localPath);
                             }
                         }
                     }
@@ -759,7 +759,7 @@ namespace evvaTix
 
                 var opffileUri = new Uri(new Uri(strncxfile), objTmp.strFile_href);
                 Globals.ThisAddIn.WriteLog("ncx nav:" + opffileUri.LocalPath); 
-                if (!objTmp.sameFieAsBeforeItem)
+                if (!objTmp.sameFileAsBeforeItem)
                 {
                     if (File.Exists(opffileUri.LocalPath))
                     {
@@ -796,7 +796,7 @@ namespace evvaTix
                     }
                 }
                 // Save the HTML data that the item changed
-                if (objTmp.sameFieAsBeforeItem && File.Exists(strCurrHtmlFile))
+                if (objTmp.sameFileAsBeforeItem && File.Exists(strCurrHtmlFile))
                 {
                     File.WriteAllText(strCurrHtmlFile, absPath, Encoding.UTF8);
                 }
@@ -1148,7 +1148,7 @@ namespace evvaTix
             public string idStr;
             public string strTitle;
             public int outLive;
-            public bool sameFieAsBeforeItem;
+            public bool sameFileAsBeforeItem;
         }
     }
 }
