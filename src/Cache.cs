@@ -34,8 +34,8 @@ namespace evvaTix
             {
                 try
                 {
-                    string assemblyFilepath = _ActiveDocument.FullName;
-                    string md5 = FormsAuthentication.HashPasswordForStoringInConfigFile(assemblyFilepath, "MD5");
+                    string documentPath = _ActiveDocument.FullName;
+                    string md5 = FormsAuthentication.HashPasswordForStoringInConfigFile(documentPath, "MD5");
                     return Path.GetTempPath() + md5;
                 }
                 catch
@@ -269,8 +269,8 @@ namespace evvaTix
                 }
             }
 
-            MatchCollection imgmatches = regLink.Matches(htmlstr);
-            foreach (Match match in imgmatches)
+            MatchCollection linkmatches = regLink.Matches(htmlstr);
+            foreach (Match match in linkmatches)
             {
                 mc = match.Groups["imgUrl"].Value;
                 if (mc.Length >= 1)
@@ -345,23 +345,23 @@ namespace evvaTix
             return list;
         }
 
-        private String subNode(XmlNode nd, int outLive, List<navItem> list, XmlNamespaceManager nsmgr)
+        private String subNode(XmlNode nd, int outlineLevel, List<navItem> list, XmlNamespaceManager nsmgr)
         {
             Globals.ThisAddIn.WriteLog("subNode()");
-            foreach (XmlNode id in nd)
+            foreach (XmlNode child in nd)
             {
-                if (id.Name == "navPoint")
+                if (child.Name == "navPoint")
                 {
-                    XmlNode titleNd = id.SelectSingleNode("ns:navLabel", nsmgr);
+                    XmlNode titleNd = child.SelectSingleNode("ns:navLabel", nsmgr);
                     if (titleNd != null)
                     {
-                        XmlNode contentNd = id.SelectSingleNode("ns:content", nsmgr);
+                        XmlNode contentNd = child.SelectSingleNode("ns:content", nsmgr);
                         String source = contentNd.Attributes["src"].Value;
-                        Globals.ThisAddIn.WriteLog("subNode() content src:" + source + ", Text:" + titleNd.InnerText + ", outLive:" + outLive.ToString());
+                        Globals.ThisAddIn.WriteLog("subNode() content src:" + source + ", Text:" + titleNd.InnerText + ", outlineLevel:" + outlineLevel.ToString());
                         navItem itemTmp = new navItem();
                         itemTmp.strFile_href = source;
                         itemTmp.strTitle = titleNd.InnerText;
-                        itemTmp.outLive = outLive;
+                        itemTmp.outlineLevel = outlineLevel;
                         itemTmp.sameFileAsBeforeItem = true;
 
                         String filePath = source;
@@ -378,12 +378,12 @@ namespace evvaTix
                             itemTmp.sameFileAsBeforeItem = false;
                         }
                         list.Add(itemTmp);
-                        Globals.ThisAddIn.WriteLog("subNode() list.item(" + (list.Count - 1).ToString() + ") strTitle:" + itemTmp.strTitle + ", strFile_href:" + itemTmp.strFile_href + ", outLive:" + itemTmp.outLive.ToString() + ", idStr:" + itemTmp.idStr + ", sameFileAsBeforeItem:" + itemTmp.sameFileAsBeforeItem);
+                        Globals.ThisAddIn.WriteLog("subNode() list.item(" + (list.Count - 1).ToString() + ") strTitle:" + itemTmp.strTitle + ", strFile_href:" + itemTmp.strFile_href + ", outlineLevel:" + itemTmp.outlineLevel.ToString() + ", idStr:" + itemTmp.idStr + ", sameFileAsBeforeItem:" + itemTmp.sameFileAsBeforeItem);
                     }
 
-                    if (id.ChildNodes.Count > 0)
+                    if (child.ChildNodes.Count > 0)
                     {
-                        subNode(id, outLive + 1, list, nsmgr);
+                        subNode(child, outlineLevel + 1, list, nsmgr);
                     }
                 }
             }
@@ -535,11 +535,11 @@ namespace evvaTix
                         string nameStr = nd.Attributes["name"] == null ? "" : nd.Attributes["name"].Value;
                         if(nameStr == "cover" && nd.Attributes["content"] != null)
                         {
-                            string sonID = nd.Attributes["content"].Value;
-                            Globals.ThisAddIn.WriteLog("cover: " + sonID);
+                            string coverId = nd.Attributes["content"].Value;
+                            Globals.ThisAddIn.WriteLog("cover: " + coverId);
                             foreach (XmlNode iNode in OpfXml.SelectSingleNode("ns:package/ns:manifest", nsmgr))
                             {
-                                if (iNode.Attributes["id"] != null && iNode.Attributes["id"].Value.ToUpper() == sonID.ToUpper())
+                                if (iNode.Attributes["id"] != null && iNode.Attributes["id"].Value.ToUpper() == coverId.ToUpper())
                                 {
                                     string strhref = iNode.Attributes["href"].Value;//Images/979-8-885-67278-8.jpg
                                     
@@ -750,38 +750,38 @@ namespace evvaTix
                     }
                 }
             }
-            string absPath = "";
+            string htmlContent = "";
             string strCurrHtmlFile = "";
             List<navItem> lstNavList = getNavListFromNcxfile(strncxfile);
             for (int i = 0; i < lstNavList.Count; i++)
             {
                 navItem objTmp = lstNavList[i];
 
-                var opffileUri = new Uri(new Uri(strncxfile), objTmp.strFile_href);
-                Globals.ThisAddIn.WriteLog("ncx nav:" + opffileUri.LocalPath); 
+                var navFileUri = new Uri(new Uri(strncxfile), objTmp.strFile_href);
+                Globals.ThisAddIn.WriteLog("ncx nav:" + navFileUri.LocalPath); 
                 if (!objTmp.sameFileAsBeforeItem)
                 {
-                    if (File.Exists(opffileUri.LocalPath))
+                    if (File.Exists(navFileUri.LocalPath))
                     {
-                        strCurrHtmlFile = opffileUri.LocalPath;
+                        strCurrHtmlFile = navFileUri.LocalPath;
                         StreamReader objReader = new StreamReader(strCurrHtmlFile, Encoding.UTF8);
-                        absPath = objReader.ReadToEnd();
+                        htmlContent = objReader.ReadToEnd();
                         objReader.Close();
                         objReader.Dispose();
 
                         if (string.IsNullOrEmpty(objTmp.idStr))
                         {
-                            if (absPath.ToLower().IndexOf("<h" + objTmp.outLive.ToString()) < 0)
+                            if (htmlContent.ToLower().IndexOf("<h" + objTmp.outlineLevel.ToString()) < 0)
                             {
-                                absPath = System.Text.RegularExpressions.Regex.Replace(absPath, "(\\<body[^>]*\\>)", "$1<h" + objTmp.outLive.ToString() + ">" + objTmp.strTitle + "</h" + objTmp.outLive.ToString() + ">");
-                                Globals.ThisAddIn.WriteLog("Add <h" + objTmp.outLive.ToString() + ">" + objTmp.strTitle + "</h" + objTmp.outLive.ToString() + "> to: " + absPath);
+                                htmlContent = System.Text.RegularExpressions.Regex.Replace(htmlContent, "(\\<body[^>]*\\>)", "$1<h" + objTmp.outlineLevel.ToString() + ">" + objTmp.strTitle + "</h" + objTmp.outlineLevel.ToString() + ">");
+                                Globals.ThisAddIn.WriteLog("Add <h" + objTmp.outlineLevel.ToString() + ">" + objTmp.strTitle + "</h" + objTmp.outlineLevel.ToString() + "> to: " + htmlContent);
                             }
                         }
                         else
                         {
-                            absPath = functions.AnchorToHtag(absPath, objTmp.idStr, objTmp.outLive);//add h to body
+                            htmlContent = functions.AnchorToHtag(htmlContent, objTmp.idStr, objTmp.outlineLevel);//add h to body
                         }
-                        File.WriteAllText(strCurrHtmlFile, absPath, Encoding.UTF8);
+                        File.WriteAllText(strCurrHtmlFile, htmlContent, Encoding.UTF8);
                         if (!lstHtmlFile.Contains(strCurrHtmlFile))
                         {
                             lstHtmlFile.Add(strCurrHtmlFile);
@@ -792,13 +792,13 @@ namespace evvaTix
                 {
                     if (File.Exists(strCurrHtmlFile))
                     {
-                        absPath = functions.AnchorToHtag(absPath, objTmp.idStr, objTmp.outLive);//add h to body
+                        htmlContent = functions.AnchorToHtag(htmlContent, objTmp.idStr, objTmp.outlineLevel);//add h to body
                     }
                 }
                 // Save the HTML data that the item changed
                 if (objTmp.sameFileAsBeforeItem && File.Exists(strCurrHtmlFile))
                 {
-                    File.WriteAllText(strCurrHtmlFile, absPath, Encoding.UTF8);
+                    File.WriteAllText(strCurrHtmlFile, htmlContent, Encoding.UTF8);
                 }
 
             }
@@ -953,13 +953,13 @@ namespace evvaTix
 
             for (int i = 0; i < headNode.ChildNodes.Count; i++)
             {
-                XmlElement _value = (XmlElement)headNode.ChildNodes[i];
+                XmlElement child = (XmlElement)headNode.ChildNodes[i];
 
-                if (_value.Name == "navLabel")
+                if (child.Name == "navLabel")
                 {
                     foreach (Word.Paragraph h in currDoc.Paragraphs)
                     {
-                        if (h.Range.Text.Trim().Length > 0 && _value.InnerText.IndexOf(ReplaceLowOrderASCIICharacters(h.Range.Text.Trim())) >= 0)
+                        if (h.Range.Text.Trim().Length > 0 && child.InnerText.IndexOf(ReplaceLowOrderASCIICharacters(h.Range.Text.Trim())) >= 0)
                         {
                             if (d == 1)
                                 h.OutlineLevel = WdOutlineLevel.wdOutlineLevel1;
@@ -1147,7 +1147,7 @@ namespace evvaTix
             public string strFile_href;
             public string idStr;
             public string strTitle;
-            public int outLive;
+            public int outlineLevel;
             public bool sameFileAsBeforeItem;
         }
     }
