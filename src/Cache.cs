@@ -124,7 +124,7 @@ namespace evvaTix
         {
             if (!File.Exists(zipFilePath))
             {
-                return false;;
+                return false;
             }
 
             //解压目录
@@ -214,9 +214,7 @@ namespace evvaTix
   <import />
 </Cfg>";
 
-            FileStream myFileStreamForCreate;
-            myFileStreamForCreate = File.Open(CfgFile, FileMode.OpenOrCreate, FileAccess.Write);
-            StreamWriter strwirtercfg = new StreamWriter(myFileStreamForCreate, Encoding.UTF8);
+            StreamWriter strwirtercfg = new StreamWriter(File.Open(CfgFile, FileMode.OpenOrCreate, FileAccess.Write), Encoding.UTF8);
             strwirtercfg.Write(strcfg);
             strwirtercfg.Close();
             strwirtercfg.Dispose();
@@ -420,9 +418,7 @@ namespace evvaTix
             html = html.Substring(html.IndexOf("<html", StringComparison.OrdinalIgnoreCase));
             
             string tofile = cachepath + @"\" + Path.GetFileName(filename);
-            FileStream myFileStreamForCreate;
-            myFileStreamForCreate = File.Open(tofile, FileMode.Create, FileAccess.Write);
-            StreamWriter strwirter = new StreamWriter(myFileStreamForCreate, Encoding.UTF8);
+            StreamWriter strwirter = new StreamWriter(File.Open(tofile, FileMode.Create, FileAccess.Write), Encoding.UTF8);
             strwirter.Write(html);
             strwirter.Close();
             strwirter.Dispose();
@@ -913,9 +909,7 @@ namespace evvaTix
             sbHtmlContent.AppendLine("</body></html>");
 
             string tofile = cachepath + @"\" + functions.md5(Path.GetDirectoryName(inBookPath)) + "_" + Path.GetFileNameWithoutExtension(inBookPath) + ".html";
-            FileStream myFileStreamForCreate;
-            myFileStreamForCreate = File.Open(tofile, FileMode.Create, FileAccess.Write);
-            StreamWriter strwirter = new StreamWriter(myFileStreamForCreate, Encoding.UTF8);
+            StreamWriter strwirter = new StreamWriter(File.Open(tofile, FileMode.Create, FileAccess.Write), Encoding.UTF8);
             strwirter.Write(sbHtmlContent.ToString());
             strwirter.Close();
             strwirter.Dispose();
@@ -933,11 +927,11 @@ namespace evvaTix
             StringBuilder cleansedString = new StringBuilder();
             foreach (char ch in tmp)
             {
-                int ich = (int)ch;
+                int ich = ch;
                 if ((ich >= 0x0000 && ich <= 0x0008) ||
                     (ich >= 0x000b && ich <= 0x000c) ||
                     (ich >= 0x000e && ich <= 0x0020))
-                    cleansedString.AppendFormat(" ", (int)ch);
+                    cleansedString.Append(" ");
                 else
                     cleansedString.Append(ch);
             }
@@ -949,7 +943,6 @@ namespace evvaTix
             Document currDoc = this._ActiveDocument;
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(ncxdoc.NameTable);
             nsmgr.AddNamespace("ns", "http://www.daisy.org/z3986/2005/ncx/");
-            object missing = System.Type.Missing;
 
             for (int i = 0; i < headNode.ChildNodes.Count; i++)
             {
@@ -1019,12 +1012,9 @@ namespace evvaTix
             s.Close();
             s.Dispose();
 
-            byte[] bt = Encoding.UTF8.GetBytes(strtxt);
             string tofile = cachepath + @"\IMPORT\" + Path.GetFileName(filename);
-            FileStream myFileStreamForCreate;
-            myFileStreamForCreate = File.Open(tofile, FileMode.Create, FileAccess.Write);
-            StreamWriter strwirter = new StreamWriter(myFileStreamForCreate, Encoding.UTF8);
-            strwirter.Write(Encoding.UTF8.GetString(bt));
+            StreamWriter strwirter = new StreamWriter(File.Open(tofile, FileMode.Create, FileAccess.Write), Encoding.UTF8);
+            strwirter.Write(strtxt);
             strwirter.Close();
             strwirter.Dispose();
  
